@@ -44,6 +44,7 @@ namespace ContactCardDesktop {
                 for (int j = 0; j < group.Count; j++)
                 {
                     Contact contact = group[j];
+                    users.Add(contact.Uri);
                 }
 
             }
@@ -161,12 +162,12 @@ namespace ContactCardDesktop {
 
         }
 
-        public void sendMessage(string message)
+        public void sendMessage(string userUri, string message)
         {
             
             automation = LyncClient.GetAutomation();
             client = LyncClient.GetClient(false);
-            RemoteUserUri = "";
+            RemoteUserUri = "sip:" + userUri;
             Microsoft.Lync.Model.Conversation.ConversationManager conversationManager = client.ConversationManager;
 
             //Check if conversation with user exists!
@@ -252,6 +253,8 @@ namespace ContactCardDesktop {
                     InitializeComponent();
         }
         private void Window_Loaded(object sender, RoutedEventArgs e) {
+            listContacts();
+            listBox1.ItemsSource = users;
         }
 
       

@@ -59,11 +59,11 @@ namespace SharePointClient
                     NetworkCredential credentials = null;
                     MsOnlineClaimsHelper claimsHelper = null;
                     // connect to SharePoint and fetch a context
+                    ctx = new ClientContext(strSPUrl);
                     try
                     {
                         // If the claims helper cannot be built, claimsHelper stays null and the
                         // context relies on the plain credentials set below, with no cookies.
-                        ctx = new ClientContext(strSPUrl);
                         claimsHelper = new MsOnlineClaimsHelper(strSPUserName, strSPPassword, strSPUrl);
                         //pass on your authentication cookies...
                         cookieContainer = claimsHelper.CookieContainer;
@@ -88,7 +88,7 @@ namespace SharePointClient
                         {
                             sec.AppendChar(c);
                         }
-                        SharePointOnlineCredentials spCredentials = new SharePointOnlineCredentials(strSPUserName + "@" + strSPDomain, sec);
+                        SharePointOnlineCredentials spCredentials = new SharePointOnlineCredentials(strSPDomain.Length > 0 ? strSPUserName + "@" + strSPDomain : strSPUserName, sec);
                         ctx.Credentials = spCredentials;
                     }
                     else
@@ -343,7 +343,7 @@ namespace SharePointClient
             }
             foreach (string s in intersect)
             {
-                urlRet = urlRet.Replace("/"+s, "");
+                urlRet = System.Text.RegularExpressions.Regex.Replace(urlRet, "/" + System.Text.RegularExpressions.Regex.Escape(s) + "(?=/|$)", "");
             }
             return urlRet;
         }

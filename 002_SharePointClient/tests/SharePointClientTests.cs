@@ -75,6 +75,12 @@ namespace SharePointClient.Tests
             Assert.Null(data.claimsHelper);
             Assert.Equal("CORP", ((NetworkCredential)data.credentials).Domain);
             Assert.True(lists.GetServerRelativeUrlAndTitle(out _, out _, out string error), error);
+
+            // An online site with no domain signs in with the user name as given.
+            new WSLists().Initialize("", 0, "", "", "alice@contoso.com", "secret", "", "https://contoso.sharepoint.com");
+            new WSCopy().Initialize("", 0, "", "", "alice@contoso.com", "other", "", "https://contoso.sharepoint.com");
+            foreach (SPData online in Globals.g_spDataMap.Values)
+                Assert.Equal("alice@contoso.com", online.credentials.GetCredential(new Uri(url), "Basic").UserName);
         }
 
         [Fact]
@@ -147,6 +153,12 @@ namespace SharePointClient.Tests
         {
             Assert.True(Lists().GetDocumentLibraries(out string[] names, out string error), error);
             Assert.Equal(new[] { "Documents;Shared Documents", "Archive;Archive" }, names);
+
+            // A site whose last segment begins a library's name keeps the whole name.
+            WSLists team = new WSLists();
+            team.Initialize("", 0, "", "", "alice", "secret", "", url + "/Team");
+            Assert.True(team.GetDocumentLibraries(out names, out error), error);
+            Assert.Equal(new[] { "Team Documents;Team Documents" }, names);
         }
 
         [Fact]

@@ -225,13 +225,25 @@ namespace ContactCardDesktop {
 
 
             // If the modality cannot send yet, for example while a new conversation is still
-            // connecting, the message is dropped without notice.
+            // connecting, the message is sent once the other party has joined.
             if (im.CanInvoke(Microsoft.Lync.Model.Conversation.ModalityAction.SendInstantMessage))
             {
                 // The send is asynchronous; completion and errors are handled in
                 // SendMessageCallback.
                 im.BeginSendMessage(messageData, new AsyncCallback(SendMessageCallback), im);
 
+            }
+            else
+            {
+                EventHandler<ParticipantCollectionChangedEventArgs> sendOnJoin = null;
+                sendOnJoin = (sender, e) =>
+                {
+                    if (e.Participant.IsSelf || !im.CanInvoke(Microsoft.Lync.Model.Conversation.ModalityAction.SendInstantMessage))
+                        return;
+                    conversation.ParticipantAdded -= sendOnJoin;
+                    im.BeginSendMessage(messageData, new AsyncCallback(SendMessageCallback), im);
+                };
+                conversation.ParticipantAdded += sendOnJoin;
             }
             
             if (client != null)
@@ -244,8 +256,8 @@ namespace ContactCardDesktop {
                 Console.WriteLine("IMAM AUTOMATION");
             }
 
-            // This is printed once the send has been started, before it is known to have
-            // succeeded.
+            // This is printed once the send has been started, or set to start when the other party
+            // joins, before it is known to have succeeded.
             Console.WriteLine("Message Sent");
 
         }

@@ -58,11 +58,11 @@ namespace SharePointClient
 
                     MSDN.Samples.ClaimsAuth.MsOnlineClaimsHelper claimsHelper = null;
 
+                    ctx = new Microsoft.SharePoint.Client.ClientContext(strSPUrl);
                     // Any failure to get claims cookies is swallowed. A null claimsHelper then
                     // makes uploads and downloads fall back to the stored credentials.
                     try
                     {
-                        ctx = new Microsoft.SharePoint.Client.ClientContext(strSPUrl);
                         claimsHelper = new MSDN.Samples.ClaimsAuth.MsOnlineClaimsHelper(strSPUserName, strSPPassword, strSPUrl);
                         claimsContainer = claimsHelper.CookieContainer;
                     }
@@ -79,7 +79,7 @@ namespace SharePointClient
                     }
 
                     // Hosted servers are detected by a case-insensitive match on the URL. They
-                    // sign in as user@domain, so strSPDomain must hold the sign-in domain there.
+                    // sign in as user@domain, or as the user name alone when strSPDomain is empty.
                     if (strSPUrl.ToLower().Contains("sharepoint.com"))
                     {
                         var vCredentialsSharePointOnline = new System.Security.SecureString();
@@ -88,7 +88,7 @@ namespace SharePointClient
                             vCredentialsSharePointOnline.AppendChar(vCharPass);
                         }
 
-                        var credentials2 = new Microsoft.SharePoint.Client.SharePointOnlineCredentials(strSPUserName + "@" + strSPDomain, vCredentialsSharePointOnline);
+                        var credentials2 = new Microsoft.SharePoint.Client.SharePointOnlineCredentials(strSPDomain.Length > 0 ? strSPUserName + "@" + strSPDomain : strSPUserName, vCredentialsSharePointOnline);
                         ctx.Credentials = credentials2;
                     }
                     else
@@ -169,15 +169,16 @@ namespace SharePointClient
                     httpRequest.Headers.Add("X-FORMS_BASED_AUTH_ACCEPTED", "f");
 
 
-                FileStream fileStream = new FileStream(fileLocation, FileMode.Open, FileAccess.Read);
-                Stream requestStream = httpRequest.GetRequestStream();
+                using (FileStream fileStream = new FileStream(fileLocation, FileMode.Open, FileAccess.Read))
+                using (Stream requestStream = httpRequest.GetRequestStream())
+                {
+                    // 4096 * 4 = 16384-byte chunks are copied straight into the request body.
+                    byte[] arrbyteBuffer = new byte[4096 * 4]; int bytesRead;
+                    while ((bytesRead = fileStream.Read(arrbyteBuffer, 0, arrbyteBuffer.Length)) > 0)
+                        requestStream.Write(arrbyteBuffer, 0, bytesRead);
 
-                // 4096 * 4 = 16384-byte chunks are copied straight into the request body.
-                byte[] arrbyteBuffer = new byte[4096 * 4]; int bytesRead;
-                while ((bytesRead = fileStream.Read(arrbyteBuffer, 0, arrbyteBuffer.Length)) > 0)
-                    requestStream.Write(arrbyteBuffer, 0, bytesRead);
-
-                fileStream.Close();
+                    fileStream.Close();
+                }
 
                 // Do the upload
                 WebResponse httpResponse = null;
@@ -192,9 +193,9 @@ namespace SharePointClient
                 }
                 catch (WebException webEx)
                 {
-                    errorMessage = "";
+                    errorMessage = webEx.Response == null ? webEx.Message : "";
 
-                    if (webEx.Response.Headers.Get("X-MSDAVEXT_Error") != null)
+                    if (webEx.Response?.Headers.Get("X-MSDAVEXT_Error") != null)
                     {
                         errorMessage = Uri.UnescapeDataString(webEx.Response.Headers.Get("X-MSDAVEXT_Error"));
                         // This drops everything up to and including the first ';'. For example,
@@ -202,6 +203,7 @@ namespace SharePointClient
                         // gives -1, Remove(0, 0) runs, and the whole text is kept.
                         errorMessage = errorMessage.Remove(0, errorMessage.IndexOf(';') + 1);
                     }
+                    webEx.Response?.Close();
 
                     // -1 marks every failure; errorCode stays 0 only on success.
                     errorCode = -1;
@@ -284,9 +286,11 @@ namespace SharePointClient
                             var allDataBytes = allBytes.ToArray();
 
                             // FileMode.Create truncates any existing file at localDestination.
-                            FileStream fileStream = new FileStream(localDestination, FileMode.Create, FileAccess.ReadWrite);
-                            fileStream.Write(allDataBytes, 0, allDataBytes.Length);
-                            fileStream.Close();
+                            using (FileStream fileStream = new FileStream(localDestination, FileMode.Create, FileAccess.ReadWrite))
+                            {
+                                fileStream.Write(allDataBytes, 0, allDataBytes.Length);
+                                fileStream.Close();
+                            }
 
                             allBytes.Close();
                         }
@@ -296,19 +300,24 @@ namespace SharePointClient
                 }
                 catch (WebException webEx)
                 {
-                    errorMessage = "";
+                    errorMessage = webEx.Response == null ? webEx.Message : "";
 
-                    if (webEx.Response.Headers.Get("X-MSDAVEXT_Error") != null)
+                    if (webEx.Response?.Headers.Get("X-MSDAVEXT_Error") != null)
                     {
                         errorMessage = Uri.UnescapeDataString(webEx.Response.Headers.Get("X-MSDAVEXT_Error"));
                         errorMessage = errorMessage.Remove(0, errorMessage.IndexOf(';') + 1);
                     }
+                    webEx.Response?.Close();
                     return false;
                 }
                 catch (System.Security.SecurityException ex)
                 {
                     errorMessage = ex.Message + ": " + ex.InnerException?.ToString();
                     return false;
+                }
+                finally
+                {
+                    httpResponse?.Close();
                 }
 
                 // No Error

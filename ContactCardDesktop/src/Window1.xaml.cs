@@ -57,12 +57,12 @@ namespace ContactCardDesktop {
         {
             userUri = "sip:" + userUri;
 
-            LyncClient locaClient = LyncClient.GetClient(false);
+            LyncClient localClient = LyncClient.GetClient(false);
             ContactManager cm = null;
             Contact c = null;
             ContactAvailability contactStatus;
 
-            if (locaClient != null) cm = locaClient.ContactManager;
+            if (localClient != null) cm = localClient.ContactManager;
 
             // With no running client or no contact manager, c stays null and the method returns -1
             // below.
@@ -73,9 +73,9 @@ namespace ContactCardDesktop {
                 // The availability value is read from the cached contact information and cast to
                 // the SDK enum.
                 contactStatus = (ContactAvailability)c.GetContactInformation(ContactInformationType.Availability);
-                // For an enum, GetHashCode returns its underlying integer, so callers receive the
-                // raw availability number, while -1 means the contact could not be resolved.
-                return contactStatus.GetHashCode();
+                // Callers receive the raw availability number, while -1 means the contact could
+                // not be resolved.
+                return (int)contactStatus;
             }
             else
             {
@@ -117,18 +117,18 @@ namespace ContactCardDesktop {
             if (!e.Participant.IsSelf)
             {
                 Console.WriteLine("Participant Added Middle");
-                if (((Conversation)(sender)).Modalities.ContainsKey(ModalityTypes.InstantMessage))
+                if (((Conversation)sender).Modalities.ContainsKey(ModalityTypes.InstantMessage))
                 {
-                    ((Microsoft.Lync.Model.Conversation.InstantMessageModality)(e.Participant.Modalities[(ModalityTypes)ModalityTypes.InstantMessage])).InstantMessageReceived +=
+                    ((Microsoft.Lync.Model.Conversation.InstantMessageModality)e.Participant.Modalities[ModalityTypes.InstantMessage]).InstantMessageReceived +=
                        new EventHandler<Microsoft.Lync.Model.Conversation.MessageSentEventArgs>(ConversationTest_InstantMessageReceived);
 
-                    ((Microsoft.Lync.Model.Conversation.InstantMessageModality)(e.Participant.Modalities[(ModalityTypes)ModalityTypes.InstantMessage])).IsTypingChanged +=
+                    ((Microsoft.Lync.Model.Conversation.InstantMessageModality)e.Participant.Modalities[ModalityTypes.InstantMessage]).IsTypingChanged +=
                        new EventHandler<IsTypingChangedEventArgs>(ConversationTest_IsTypingChanged);
                 }
 
                 // The sender of this event is the conversation the participant joined.
                 Microsoft.Lync.Model.Conversation.Conversation conversation = (Microsoft.Lync.Model.Conversation.Conversation)sender;
-                Microsoft.Lync.Model.Conversation.InstantMessageModality im = ((Microsoft.Lync.Model.Conversation.InstantMessageModality)conversation.Modalities[(Microsoft.Lync.Model.Conversation.ModalityTypes)Microsoft.Lync.Model.Conversation.ModalityTypes.InstantMessage]);
+                Microsoft.Lync.Model.Conversation.InstantMessageModality im = (Microsoft.Lync.Model.Conversation.InstantMessageModality)conversation.Modalities[Microsoft.Lync.Model.Conversation.ModalityTypes.InstantMessage];
 
                 IDictionary<Microsoft.Lync.Model.Conversation.InstantMessageContentType, string> messageData = new Dictionary<Microsoft.Lync.Model.Conversation.InstantMessageContentType, string>();
                 messageData.Add(Microsoft.Lync.Model.Conversation.InstantMessageContentType.PlainText,"Hello World");
@@ -218,7 +218,7 @@ namespace ContactCardDesktop {
 
             // The message goes through the conversation-level instant message modality, whether
             // the conversation was reused or new.
-            Microsoft.Lync.Model.Conversation.InstantMessageModality im = ((Microsoft.Lync.Model.Conversation.InstantMessageModality)conversation.Modalities[(Microsoft.Lync.Model.Conversation.ModalityTypes)Microsoft.Lync.Model.Conversation.ModalityTypes.InstantMessage]);
+            Microsoft.Lync.Model.Conversation.InstantMessageModality im = (Microsoft.Lync.Model.Conversation.InstantMessageModality)conversation.Modalities[Microsoft.Lync.Model.Conversation.ModalityTypes.InstantMessage];
 
             IDictionary<Microsoft.Lync.Model.Conversation.InstantMessageContentType, string> messageData = new Dictionary<Microsoft.Lync.Model.Conversation.InstantMessageContentType, string>();
             messageData.Add(Microsoft.Lync.Model.Conversation.InstantMessageContentType.PlainText, message);

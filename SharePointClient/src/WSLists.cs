@@ -88,8 +88,7 @@ namespace SharePointClient
                         {
                             sec.AppendChar(c);
                         }
-                        SharePointOnlineCredentials spCredentials = new SharePointOnlineCredentials(strSPDomain.Length > 0 ? strSPUserName + "@" + strSPDomain : strSPUserName, sec);
-                        ctx.Credentials = spCredentials;
+                        ctx.Credentials = new SharePointOnlineCredentials(strSPDomain.Length > 0 ? strSPUserName + "@" + strSPDomain : strSPUserName, sec);
                     }
                     else
                     {
@@ -178,7 +177,7 @@ namespace SharePointClient
             {
                 string spKey = SharePointKey;
                 string serverRelativeUrl = pageUrl.Replace(Globals.g_spDataMap[spKey].ctx.Url, "");
-                if (Globals.g_spDataMap[spKey].intersection.Count() > 0)
+                if (Globals.g_spDataMap[spKey].intersection.Length > 0)
                 {
                     serverRelativeUrl = serverRelativeUrl.Insert(0, Globals.g_spDataMap[spKey].intersection);
                 }
@@ -214,7 +213,7 @@ namespace SharePointClient
             {
                 string spKey = SharePointKey;
                 string serverRelativeUrl = pageUrl.Replace(Globals.g_spDataMap[spKey].ctx.Url, "");
-                if (Globals.g_spDataMap[spKey].intersection.Count() > 0)
+                if (Globals.g_spDataMap[spKey].intersection.Length > 0)
                 {
                     serverRelativeUrl = serverRelativeUrl.Insert(0, Globals.g_spDataMap[spKey].intersection);
                 }
@@ -264,7 +263,7 @@ namespace SharePointClient
                 {
                     // 101 is the document library template, so every other kind of list is
                     // skipped.
-                    if (Convert.ToInt32(list.BaseTemplate) != 101)
+                    if (list.BaseTemplate != 101)
                         continue;
 
                     // Each library costs a separate round trip to load its root folder.
@@ -281,7 +280,7 @@ namespace SharePointClient
                             {
                                 versioningType = 0;
                                 string serverRelativeUrl = pageUrl.Replace(Globals.g_spDataMap[spKey].ctx.Url, "");
-                                if (Globals.g_spDataMap[spKey].intersection.Count() > 0)
+                                if (Globals.g_spDataMap[spKey].intersection.Length > 0)
                                 {
                                     serverRelativeUrl = serverRelativeUrl.Insert(0, Globals.g_spDataMap[spKey].intersection);
                                 }
@@ -329,12 +328,12 @@ namespace SharePointClient
         {
             string urlRet = url;
             char[] charSeparators = new char[] { '/' };
-            string[] stringSeparators = url.Split(charSeparators, StringSplitOptions.RemoveEmptyEntries);
-            IEnumerable<string> intersect = stringSeparators.Intersect(m_strSPUrl.Split(charSeparators, StringSplitOptions.RemoveEmptyEntries));
+            string[] urlSegments = url.Split(charSeparators, StringSplitOptions.RemoveEmptyEntries);
+            IEnumerable<string> intersect = urlSegments.Intersect(m_strSPUrl.Split(charSeparators, StringSplitOptions.RemoveEmptyEntries));
             String[] strArrayIntersect = intersect.ToArray();
             string spKey = SharePointKey;
             Globals.g_spDataMap[spKey].intersection = "";
-            foreach (string s in stringSeparators)
+            foreach (string s in urlSegments)
             {
                 if (Array.IndexOf(strArrayIntersect, s) > -1)
                 {
@@ -358,7 +357,7 @@ namespace SharePointClient
                 Globals.g_spDataMap[spKey].ctx.ExecuteQuery();
                 foreach (List list in web.Lists)
                 {
-                    if (Convert.ToInt32(list.BaseTemplate) != 101)
+                    if (list.BaseTemplate != 101)
                         continue;
 
                     Globals.g_spDataMap[spKey].ctx.Load(list.RootFolder);
@@ -410,34 +409,34 @@ namespace SharePointClient
                     // error message.
                     if (serverRelativeUrl[0] == '/')
                         serverRelativeUrl = serverRelativeUrl.Remove(0, 1);
-                    Microsoft.SharePoint.Client.Folder subfolder1 = web.GetFolderByServerRelativeUrl(serverRelativeUrl);
-                    Globals.g_spDataMap[spKey].ctx.Load(subfolder1);
+                    Microsoft.SharePoint.Client.Folder spFolder = web.GetFolderByServerRelativeUrl(serverRelativeUrl);
+                    Globals.g_spDataMap[spKey].ctx.Load(spFolder);
                     Globals.g_spDataMap[spKey].ctx.ExecuteQuery();
-                    Globals.g_spDataMap[spKey].ctx.Load(subfolder1.Files);
+                    Globals.g_spDataMap[spKey].ctx.Load(spFolder.Files);
                     Globals.g_spDataMap[spKey].ctx.ExecuteQuery();
-                    foreach (Microsoft.SharePoint.Client.File file2 in subfolder1.Files)
+                    foreach (Microsoft.SharePoint.Client.File file in spFolder.Files)
                     {
-                        namesList.Add(file2.Name);
-                        string serverUrl = Globals.g_spDataMap[spKey].ctx.Url + folder + "/" + file2.Name;
+                        namesList.Add(file.Name);
+                        string serverUrl = Globals.g_spDataMap[spKey].ctx.Url + folder + "/" + file.Name;
                         // For a subsite instance, the subsite's server-relative URL goes between
                         // the context URL and the folder. This costs an extra query per file.
                         if (web != Globals.g_spDataMap[spKey].ctx.Web)
                         {
-                            string serverRelativeUrl2, title, errorMessage2;
-                            if (GetServerRelativeUrlAndTitle(web, out serverRelativeUrl2, out title, out errorMessage2))
+                            string webServerRelativeUrl, title, webErrorMessage;
+                            if (GetServerRelativeUrlAndTitle(web, out webServerRelativeUrl, out title, out webErrorMessage))
                             {
-                                serverUrl = Globals.g_spDataMap[spKey].ctx.Url + serverRelativeUrl2 + folder + "/" + file2.Name;
+                                serverUrl = Globals.g_spDataMap[spKey].ctx.Url + webServerRelativeUrl + folder + "/" + file.Name;
                             }
                         }
                         urlsList.Add(Uri.EscapeUriString(serverUrl));
                         typesList.Add(1);
                     }
-                    Globals.g_spDataMap[spKey].ctx.Load(subfolder1.Folders);
+                    Globals.g_spDataMap[spKey].ctx.Load(spFolder.Folders);
                     Globals.g_spDataMap[spKey].ctx.ExecuteQuery();
-                    foreach (Microsoft.SharePoint.Client.Folder subfolder2 in subfolder1.Folders)
+                    foreach (Microsoft.SharePoint.Client.Folder subfolder in spFolder.Folders)
                     {
-                        string ServerRelativeUrl = RemoveIntersectionFromRelativeUrl(subfolder2.ServerRelativeUrl);
-                        string Name = subfolder2.Name;
+                        string ServerRelativeUrl = RemoveIntersectionFromRelativeUrl(subfolder.ServerRelativeUrl);
+                        string Name = subfolder.Name;
                         // Only subfolders whose trimmed path contains folder/Name are listed.
                         if (ServerRelativeUrl.Contains(folder + "/" + Name))
                         {
@@ -458,7 +457,6 @@ namespace SharePointClient
                     {
                         if (item.FileSystemObjectType == FileSystemObjectType.Folder)
                         {
-                            string FileLeafRef = item.FieldValues["FileLeafRef"].ToString();
                             string FileRef = RemoveIntersectionFromRelativeUrl(item.FieldValues["FileRef"].ToString());
                             namesList.Add(FileRef);
                             urlsList.Add(Uri.EscapeUriString(Globals.g_spDataMap[spKey].ctx.Url + FileRef));

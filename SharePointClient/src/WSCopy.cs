@@ -88,8 +88,7 @@ namespace SharePointClient
                             vCredentialsSharePointOnline.AppendChar(vCharPass);
                         }
 
-                        var credentials2 = new Microsoft.SharePoint.Client.SharePointOnlineCredentials(strSPDomain.Length > 0 ? strSPUserName + "@" + strSPDomain : strSPUserName, vCredentialsSharePointOnline);
-                        ctx.Credentials = credentials2;
+                        ctx.Credentials = new Microsoft.SharePoint.Client.SharePointOnlineCredentials(strSPDomain.Length > 0 ? strSPUserName + "@" + strSPDomain : strSPUserName, vCredentialsSharePointOnline);
                     }
                     else
                     {
@@ -229,9 +228,6 @@ namespace SharePointClient
                 errorCode = -1;
                 return false;
             }
-            finally
-            {
-            }
         }
 
         /// <summary>
@@ -329,9 +325,6 @@ namespace SharePointClient
             {
                 errorMessage = e.Message;
                 return false;
-            }
-            finally
-            {
             }
         }
 
